@@ -616,13 +616,16 @@ namespace BrireNex.ArduinoDccMonitor
 		/// </summary>
 		public void StartMonitoring()
 		{
-			// The thread starts before the flag is set, so its loop can read false at first; the
-			// do-while still runs one pass.
+			// The flag is set before the thread starts, so its first read does not see false and
+			// end the loop at once.
 			if (_bDebugDemoThread)
 			{
 				// monitoring déjà existant ??
 				if (_bMonitoringON)
 					return;
+
+				// le booléen de fonctionnement du thread
+				_bMonitoringON					= true;
 
 				// le thread n'existe pas encore : on le crée
 				_threadMonitoring				= new Thread(MonitoringDebugDemoThread);
@@ -630,9 +633,6 @@ namespace BrireNex.ArduinoDccMonitor
 				_threadMonitoring.Name			= "DrvArduinoDccMonitor DEBUG DEMO Main Thread";
 				_threadMonitoring.IsBackground	= true;
 				_threadMonitoring.Start();
-
-				// le booléen de fonctionnement du thread
-				_bMonitoringON					= true;
 			}
 			else
 			{
@@ -640,14 +640,14 @@ namespace BrireNex.ArduinoDccMonitor
 				if (_bMonitoringON || !_serialPort.IsOpen)
 					return;
 
+				// le booléen de fonctionnement du thread
+				_bMonitoringON					= true;
+
 				// le thread n'existe pas encore : on le crée
 				_threadMonitoring				= new Thread(MonitoringThread);
 				_threadMonitoring.Name			= "DrvArduinoDccMonitor Main Thread";
 				_threadMonitoring.IsBackground	= true;
 				_threadMonitoring.Start();
-
-				// le booléen de fonctionnement du thread
-				_bMonitoringON					= true;
 			}
 		}
 
