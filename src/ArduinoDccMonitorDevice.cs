@@ -306,9 +306,8 @@ namespace BrireNex.ArduinoDccMonitor
 				// diviser la ligne selon la séparation entre chaque informations
 				string[] words = message.Split(new string[] { " "}, StringSplitOptions.RemoveEmptyEntries);
 
-				// Short-circuit evaluation matters here: a one-word line fails the first TryParse
-				// only when it is not numeric, otherwise words[1] throws and the catch rethrows.
-				if (words.Length == 0 || !int.TryParse(words[0], out errorIndex) || !int.TryParse(words[1], out errorCounter))
+				// A line without both an index and a count comes back as index 0, count 0.
+				if (words.Length < 2 || !int.TryParse(words[0], out errorIndex) || !int.TryParse(words[1], out errorCounter))
 					{ errorIndex = 0 ; errorCounter = 0; }
 			}
 			// une erreur est survenue lors de l'extraction
@@ -509,9 +508,13 @@ namespace BrireNex.ArduinoDccMonitor
 
 					// read from port, if the port send
 					err = ReadNextMessageMonitoring(out res);
-					// A read error does not stop the loop: it fires an event and tries again.
+					// A read error (port closed or lost) is reported once and ends the loop, which
+					// StartMonitoring can then start again.
 					if (err != NO_ERR)
+					{
 						FireErrorEvent(err, "ReadNextMessageMonitoring ERROR : impossible de récupérer un message Arduino");
+						_bMonitoringON		= false;
+					}
 					else
 					{
 						// deconstruct it

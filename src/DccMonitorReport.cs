@@ -302,7 +302,7 @@ namespace BrireNex.ArduinoDccMonitor
 				else						message += string.Format("{0}", speed-1);
 			}
 			// limitation de vitesse
-			else if (ope == 0b01111)
+			else if (ope == 0b11110)
 			{
 				message = "Limitation de vitesse : ";
 				if (byteData >> 7 == 1)		message += "[Activé]";
@@ -556,6 +556,10 @@ namespace BrireNex.ArduinoDccMonitor
 					}
 
 					_address = ConvertBitArrayToInt(bitsAccess);
+
+					// 11 bits : A10..A8 complémentés en d4_d6, le premier octet en A7..A2, A1 A0 en d1_d2
+					if (_instructionType == InstructionType.AccessoryDecoder11)
+						_address = ((~bytes[1] & MASK_ADDR_ACCES_09_MSB) << 4) | (_address << 2) | ((bytes[1] & 0x06) >> 1);
 				}
 
 				// d'autres types d'instructions

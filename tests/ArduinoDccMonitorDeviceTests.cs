@@ -126,6 +126,24 @@ namespace BrireNex.ArduinoDccMonitor.Tests
 			board.Stop();
 		}
 
+		[Fact]
+		public void Close_WhileMonitoring_RaisesOneError_ThenTheLoopEnds()
+		{
+			ArduinoStandIn board = StartBoard(VERSION, ERRORS + PACKETS);
+			BlockingCollection<DccMonitorReport> reports = new BlockingCollection<DccMonitorReport>();
+			BlockingCollection<Int64> errors = new BlockingCollection<Int64>();
+			ArduinoDccMonitorDevice device = Listen(new ArduinoDccMonitorDevice { PortName = board.PortName }, reports, errors);
+			Assert.Equal(ArduinoDccMonitorDevice.NO_ERR, device.Init());
+			device.StartMonitoring();
+			Assert.True(reports.TryTake(out _, 5000));
+
+			device.Close();
+
+			Assert.True(errors.TryTake(out _, 2000));
+			Assert.False(errors.TryTake(out _, 1000));
+			board.Stop();
+		}
+
 		[Theory]
 		[InlineData(ERRORS, ArduinoDccMonitorDevice.ERR_BEGIN_LIST_NOT_FOUND)]
 		[InlineData(ERRORS + "[PacketListBegin]\n12 0100010x 01100010\n[PacketListEnd]\n", ArduinoDccMonitorDevice.ERR_DECODE_MSG)]

@@ -31,8 +31,8 @@ namespace BrireNex.ArduinoDccMonitor.Tests
 		// accessoires 9 et 11 bits
 		[InlineData("87 AB 2C", AddressType.Accessory, 327, InstructionType.AccessoryDecoder9, "Fonction 3 [ON]")]
 		[InlineData("86 F5 73", AddressType.Accessory, 6, InstructionType.AccessoryDecoder9, "Fonction 5 [OFF]")]
-		[InlineData("87 25 03 A1", AddressType.Accessory, 7, InstructionType.AccessoryDecoder11, "Commande 3")]
-		[InlineData("87 25 00 A2", AddressType.Accessory, 7, InstructionType.AccessoryDecoder11, "ARRÊT")]
+		[InlineData("87 25 03 A1", AddressType.Accessory, 1310, InstructionType.AccessoryDecoder11, "Commande 3")]
+		[InlineData("87 25 00 A2", AddressType.Accessory, 1310, InstructionType.AccessoryDecoder11, "ARRÊT")]
 		public void Decodes_EachKindOfPacket(string hex, AddressType addressType, int address, InstructionType instructionType, string info)
 		{
 			DccPacket packet = new DccPacket(Convert.FromHexString(hex.Replace(" ", "")), 7);
