@@ -417,8 +417,8 @@ namespace BrireNex.ArduinoDccMonitor
 		/// <returns>zéro si tout est OK</returns>
 		long ReadMessage(out string msgReceived, int timeOut)
 		{
-			// -205 : timeout du port série
-			if (PortReadMessage(out msgReceived, timeOut) == -205)
+			// timeout du port série
+			if (PortReadMessage(out msgReceived, timeOut) == ERR_PORT_TIMEOUT)
 				return ERR_DECODE_MSG;
 			else
 				return NO_ERR;
@@ -571,7 +571,7 @@ namespace BrireNex.ArduinoDccMonitor
 			Int64 err;
 			err = base.Init();
 			// When the port cannot be opened, the version check is skipped.
-			if (err != 0)
+			if (err != NO_ERR)
 				return err;
 
 			// envoyer commande politesse
@@ -582,7 +582,7 @@ namespace BrireNex.ArduinoDccMonitor
 			// The board has 300 ms to answer the query. A timeout returns ERR_DECODE_MSG rather
 			// than the port code.
 			err = ReadMessage(out res, 300);
-			if (err != 0)
+			if (err != NO_ERR)
 				return err;
 
 			// dans la réponse, vérifier que l'arduino correspond au device voulu
@@ -598,7 +598,7 @@ namespace BrireNex.ArduinoDccMonitor
 			// Demo mode needs no open port: StartMonitoring skips the IsOpen check when this flag
 			// is set.
 			_bDebugDemoThread		= true;
-			return 0;
+			return NO_ERR;
 		}
 
 		/// <summary>

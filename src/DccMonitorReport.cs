@@ -457,7 +457,7 @@ namespace BrireNex.ArduinoDccMonitor
 				return "ARRÊT";
 
 			// (AAA0 0XXX) XXXXX = 31 commandes
-			return string.Format("Commande {0}", byteInst & 0x1F);
+			return string.Format("Commande {0}", byteInst & MASK_INST_ACCES_FCT_EXT);
 		}
 		/// <summary>
 		/// Décoder les byte de la trame DCC
