@@ -481,7 +481,7 @@ namespace BrireNex.ArduinoDccMonitor
 				BitArray bits = CreateBitArrayFromByte(bytes, 0);
 
 				// IDLE PACKET
-				if (Convert.ToInt32(bytes[0]) == 255)
+				if (bytes[0] == 255)
 				{
 					// An idle packet returns early with no instruction info.
 					_address			= -1;
@@ -493,7 +493,7 @@ namespace BrireNex.ArduinoDccMonitor
 				// BROADCAST PACKET
 				int i;
 				// Address 0 is checked before the bit tests so it is not taken as short address 0.
-				if (Convert.ToInt32(bytes[0]) == 0)
+				if (bytes[0] == 0)
 				{
 					_address			= 0;
 					_addressType		= AddressType.Broadcast;
